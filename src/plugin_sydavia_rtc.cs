@@ -965,7 +965,7 @@ namespace plugins
                 vretcsll = Servico.Valores.ValorCsll + Servico.Valores.ValorCofins;
             if (Servico.tpRetPisCofins.Equals("8"))
                 vretcsll = Servico.Valores.ValorCsll;
-            if (Servico.tpRetPisCofins.Equals("7"))
+            if (Servico.tpRetPisCofins.Equals("9"))
                 vretcsll = Servico.Valores.ValorCsll + Servico.Valores.ValorPis;
 
             return vretcsll;
