@@ -131,8 +131,8 @@ namespace plugins
 
                     string nomearquivorrps = tipoRps.Numero + "." + tipoRps.Serie + "." + tipoRps.Tipo + ".xml";
                     string nomearquivorps  = listaNfse[0].InnerText + ".xml";
-                    using (StreamWriter f = new StreamWriter(pasta + "\\" + nomearquivorrps)) { f.WriteLine(resposta); }
-                    using (StreamWriter f = new StreamWriter(pasta + "\\" + nomearquivorps))  { f.WriteLine(resposta); }
+                    using (StreamWriter f = new StreamWriter(pasta + nomearquivorrps)) { f.WriteLine(resposta); }
+                    using (StreamWriter f = new StreamWriter(pasta + nomearquivorps))  { f.WriteLine(resposta); }
                 }
 
                 if (resposta.Contains("<ListaMensagens>") || resposta.Contains("ListaMensagens>"))
