@@ -245,21 +245,21 @@ namespace plugins
             }
             else
             {
-                string ConsultaLoteRPS = ConverteConsultarLoteRpsEnvio(envio);
-                Log.WriteLine("ENVIO convertido\r\n" + ConsultaLoteRPS);
-                resposta = TransmiteHttps(ConsultaLoteRPS, url, certificado,
-                                          envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item,
-                                          "nfse:ConsultarLoteDpsEnvio", "ConsultarLoteDpsResposta", "");
-
-                resposta = resposta
-                    .Replace("<ListaMensagens />", "")
-                    .Replace("<ListaMensagens/>",  "")
-                    .Replace("ns3:","")
-                    .Replace(":ns3","")
-                    .Replace(" xmlns=\"http://www.sped.fazenda.gov.br/nfse\"", "");
-
                 try
                 {
+                    string ConsultaLoteRPS = ConverteConsultarLoteRpsEnvio(envio);
+                    Log.WriteLine("ENVIO convertido\r\n" + ConsultaLoteRPS);
+                    resposta = TransmiteHttps(ConsultaLoteRPS, url, certificado,
+                                              envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item,
+                                              "nfse:ConsultarLoteDpsEnvio", "ConsultarLoteDpsResposta", "");
+
+                    resposta = resposta
+                        .Replace("<ListaMensagens />", "")
+                        .Replace("<ListaMensagens/>",  "")
+                        .Replace("ns3:","")
+                        .Replace(":ns3","")
+                        .Replace(" xmlns=\"http://www.sped.fazenda.gov.br/nfse\"", "");
+
                     XmlDocument xdoc = new XmlDocument();
                     xdoc.LoadXml(resposta);
 
@@ -673,7 +673,7 @@ namespace plugins
             if (opSimpNac == 3)
             {
                 if (DSP.infDPS.valores.trib.tribMun.tpRetISSQN.Equals("1") || DSP.infDPS.valores.trib.tribMun.tpRetISSQN.Equals("3"))
-                    DSP.infDPS.valores.trib.tribMun.pAliq = aliquotarps.ToString("########0.00");
+                    DSP.infDPS.valores.trib.tribMun.pAliq = aliquotarps.ToString("########0.00", System.Globalization.CultureInfo.InvariantCulture);
             }
 
             // TribFed — retenções federais
@@ -727,7 +727,7 @@ namespace plugins
             else
             {
                 ServicePointManager.Expect100Continue = false;
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             }
 
             Log.WriteLine("url: " + url + " - operacao: " + operacao);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using nfse_sydavia_rtc;
 using nfsetipos;
 using Xunit;
@@ -55,16 +56,23 @@ namespace plugin_sydavia_rtc.Tests
         }
 
         [Theory]
-        [InlineData(1, 2, "1", "2.00")]  // ME/EPP, ISS não retido: informa a alíquota
-        [InlineData(1, 1, "2", null)]    // ISS retido pelo tomador: sem alíquota
-        [InlineData(2, 2, "1", null)]    // não optante: sem alíquota
-        public void RetencaoDoIssEAliquota(sbyte optante, sbyte issRetido, string tpRetISSQN, string pAliq)
+        [InlineData(1, 2, "1", "2.00", "")]      // ME/EPP, ISS não retido: informa a alíquota
+        [InlineData(1, 2, "1", "2.00", "pt-BR")] // com ponto decimal, qualquer que seja a cultura da máquina
+        [InlineData(1, 1, "2", null, "")]        // ISS retido pelo tomador: sem alíquota
+        [InlineData(2, 2, "1", null, "")]        // não optante: sem alíquota
+        public void RetencaoDoIssEAliquota(sbyte optante, sbyte issRetido, string tpRetISSQN, string pAliq, string cultura)
         {
             Declaracao.OptanteSimplesNacional = optante;
             Declaracao.Servico.IssRetido = issRetido;
-            TCTribMunicipal tribMun = Converte().valores.trib.tribMun;
-            Assert.Equal(tpRetISSQN, tribMun.tpRetISSQN);
-            Assert.Equal(pAliq, tribMun.pAliq);
+            CultureInfo anterior = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(cultura);
+            try
+            {
+                TCTribMunicipal tribMun = Converte().valores.trib.tribMun;
+                Assert.Equal(tpRetISSQN, tribMun.tpRetISSQN);
+                Assert.Equal(pAliq, tribMun.pAliq);
+            }
+            finally { CultureInfo.CurrentCulture = anterior; }
         }
 
         [Theory]

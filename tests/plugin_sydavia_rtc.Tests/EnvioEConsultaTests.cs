@@ -149,6 +149,10 @@ namespace plugin_sydavia_rtc.Tests
             string desconhecido = ConsultaLote("201.1.1");
             Assert.Equal("3", Texto(desconhecido, "Situacao"));
             Assert.Equal("E0100", Texto(desconhecido, "Codigo"));
+
+            string foraDoAr = "";
+            plugin.BeltaroConsultarLoteRps(Exemplo.Le<BeltaroConsultarLoteRpsEnvio>("ConsultarLoteRps.xml"), "http://127.0.0.1:1/", certificado, ref foraDoAr);
+            Assert.Equal("E99", Texto(foraDoAr, "Codigo"));
         }
     }
 }
