@@ -416,26 +416,26 @@ namespace plugins
             var servicoOrig    = declaracaoOrig.Servico;
             var valoresOrig    = servicoOrig.Valores;
 
-            nfse_sydavia_rtc.TCDPS DSP = new nfse_sydavia_rtc.TCDPS();
-            DSP.versao  = "1.00";
-            DSP.infDPS  = new nfse_sydavia_rtc.TCInfDPS();
+            nfse_sydavia_rtc.TCDPS dps = new nfse_sydavia_rtc.TCDPS();
+            dps.versao  = "1.00";
+            dps.infDPS  = new nfse_sydavia_rtc.TCInfDPS();
 
             // Id — IdDps conforme formato da Receita Federal
-            DSP.infDPS.Id = "DPS" +
+            dps.infDPS.Id = "DPS" +
                 servicoOrig.CodigoMunicipio.ToString() +
                 "2" +
                 declaracaoOrig.Prestador.CpfCnpj.Item +
                 rpsOrig.IdentificacaoRps.Serie.PadLeft(5, '0') +
                 rpsOrig.IdentificacaoRps.Numero.PadLeft(15, '0');
 
-            DSP.infDPS.tpAmb      = envio.Ambiente == "p" ? "1" : "2";
-            DSP.infDPS.dhEmi      = rpsOrig.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") + DateTime.Now.ToString("zzz");
-            DSP.infDPS.verAplic   = "1";
-            DSP.infDPS.serie      = rpsOrig.IdentificacaoRps.Serie;
-            DSP.infDPS.nDPS       = rpsOrig.IdentificacaoRps.Numero;
-            DSP.infDPS.dCompet    = declaracaoOrig.Competencia.ToString("yyyy-MM-dd");
-            DSP.infDPS.tpEmit     = "1";
-            DSP.infDPS.cLocEmi    = servicoOrig.CodigoMunicipio.ToString();
+            dps.infDPS.tpAmb      = envio.Ambiente == "p" ? "1" : "2";
+            dps.infDPS.dhEmi      = rpsOrig.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") + DateTime.Now.ToString("zzz");
+            dps.infDPS.verAplic   = "1";
+            dps.infDPS.serie      = rpsOrig.IdentificacaoRps.Serie;
+            dps.infDPS.nDPS       = rpsOrig.IdentificacaoRps.Numero;
+            dps.infDPS.dCompet    = declaracaoOrig.Competencia.ToString("yyyy-MM-dd");
+            dps.infDPS.tpEmit     = "1";
+            dps.infDPS.cLocEmi    = servicoOrig.CodigoMunicipio.ToString();
 
             if (rpsOrig.RpsSubstituido != null)
             {
@@ -451,64 +451,64 @@ namespace plugins
                 if (string.IsNullOrEmpty(cMotivo))
                     cMotivo = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "cMotivo", rpsOrig.IdentificacaoRps.Numero, rpsOrig.IdentificacaoRps.Serie, rpsOrig.IdentificacaoRps.Tipo);
 
-                DSP.infDPS.subst         = new nfse_sydavia_rtc.TCSubstituicao();
-                DSP.infDPS.subst.chSubstda = chNFSubstituida;
-                DSP.infDPS.subst.cMotivo   = cMotivo;
-                DSP.infDPS.subst.xMotivo   = motivoSubst;
+                dps.infDPS.subst         = new nfse_sydavia_rtc.TCSubstituicao();
+                dps.infDPS.subst.chSubstda = chNFSubstituida;
+                dps.infDPS.subst.cMotivo   = cMotivo;
+                dps.infDPS.subst.xMotivo   = motivoSubst;
             }
 
             // Prestador
-            DSP.infDPS.prest        = new nfse_sydavia_rtc.TCInfoPrestador();
-            DSP.infDPS.prest.regTrib = new nfse_sydavia_rtc.TCRegTrib();
+            dps.infDPS.prest        = new nfse_sydavia_rtc.TCInfoPrestador();
+            dps.infDPS.prest.regTrib = new nfse_sydavia_rtc.TCRegTrib();
 
             if (declaracaoOrig.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj)
-                DSP.infDPS.prest.CNPJ = cnpjprestador;
+                dps.infDPS.prest.CNPJ = cnpjprestador;
             else
-                DSP.infDPS.prest.CPF  = cnpjprestador;
+                dps.infDPS.prest.CPF  = cnpjprestador;
 
-            DSP.infDPS.prest.IM     = declaracaoOrig.Prestador.InscricaoMunicipal;
-            DSP.infDPS.prest.end    = null;
-            DSP.infDPS.prest.xNome  = null;
-            DSP.infDPS.prest.fone   = null;
-            DSP.infDPS.prest.email  = null;
-            DSP.infDPS.prest.CAEPF  = null;
+            dps.infDPS.prest.IM     = declaracaoOrig.Prestador.InscricaoMunicipal;
+            dps.infDPS.prest.end    = null;
+            dps.infDPS.prest.xNome  = null;
+            dps.infDPS.prest.fone   = null;
+            dps.infDPS.prest.email  = null;
+            dps.infDPS.prest.CAEPF  = null;
 
             // RegTrib
             int opSimpNac = 0;
             if (declaracaoOrig.OptanteSimplesNacional.Equals((sbyte)2))
             {
-                DSP.infDPS.prest.regTrib.opSimpNac = "1"; opSimpNac = 1;
+                dps.infDPS.prest.regTrib.opSimpNac = "1"; opSimpNac = 1;
             }
             else
             {
                 switch (declaracaoOrig.RegimeEspecialTributacao)
                 {
-                    case 5: DSP.infDPS.prest.regTrib.opSimpNac = "2"; opSimpNac = 2; break;
-                    case 6: DSP.infDPS.prest.regTrib.opSimpNac = "3"; opSimpNac = 3; break;
-                    default: DSP.infDPS.prest.regTrib.opSimpNac = "3"; opSimpNac = 3; break;
+                    case 5: dps.infDPS.prest.regTrib.opSimpNac = "2"; opSimpNac = 2; break;
+                    case 6: dps.infDPS.prest.regTrib.opSimpNac = "3"; opSimpNac = 3; break;
+                    default: dps.infDPS.prest.regTrib.opSimpNac = "3"; opSimpNac = 3; break;
                 }
             }
 
             if (!string.IsNullOrEmpty(cnpjpsoftregimeespecial))
-                DSP.infDPS.prest.regTrib.regEspTrib = cnpjpsoftregimeespecial;
+                dps.infDPS.prest.regTrib.regEspTrib = cnpjpsoftregimeespecial;
             else
                 switch (declaracaoOrig.RegimeEspecialTributacao)
                 {
-                    case 0:  DSP.infDPS.prest.regTrib.regEspTrib = "0"; break;
-                    case 1:  DSP.infDPS.prest.regTrib.regEspTrib = "3"; break;
-                    case 2:  DSP.infDPS.prest.regTrib.regEspTrib = "2"; break;
-                    case 3:  DSP.infDPS.prest.regTrib.regEspTrib = "6"; break;
-                    case 4:  DSP.infDPS.prest.regTrib.regEspTrib = "1"; break;
-                    case 5:  DSP.infDPS.prest.regTrib.regEspTrib = "0"; break;
-                    case 6:  DSP.infDPS.prest.regTrib.regEspTrib = "0"; break;
-                    default: DSP.infDPS.prest.regTrib.regEspTrib = "0"; break;
+                    case 0:  dps.infDPS.prest.regTrib.regEspTrib = "0"; break;
+                    case 1:  dps.infDPS.prest.regTrib.regEspTrib = "3"; break;
+                    case 2:  dps.infDPS.prest.regTrib.regEspTrib = "2"; break;
+                    case 3:  dps.infDPS.prest.regTrib.regEspTrib = "6"; break;
+                    case 4:  dps.infDPS.prest.regTrib.regEspTrib = "1"; break;
+                    case 5:  dps.infDPS.prest.regTrib.regEspTrib = "0"; break;
+                    case 6:  dps.infDPS.prest.regTrib.regEspTrib = "0"; break;
+                    default: dps.infDPS.prest.regTrib.regEspTrib = "0"; break;
                 }
 
             // Tomador
             if (declaracaoOrig.Tomador != null)
             {
-                DSP.infDPS.toma     = new nfse_sydavia_rtc.TCInfoPessoa();
-                DSP.infDPS.toma.CAEPF = null;
+                dps.infDPS.toma     = new nfse_sydavia_rtc.TCInfoPessoa();
+                dps.infDPS.toma.CAEPF = null;
 
                 bool tomaestrangeiro = (declaracaoOrig.Tomador.Endereco != null &&
                                         !string.IsNullOrEmpty(declaracaoOrig.Tomador.Endereco.Uf) &&
@@ -522,129 +522,129 @@ namespace plugins
                     if (!tomaestrangeiro)
                     {
                         if (declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj)
-                            DSP.infDPS.toma.CNPJ = declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                            dps.infDPS.toma.CNPJ = declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
                         else
-                            DSP.infDPS.toma.CPF  = declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                            dps.infDPS.toma.CPF  = declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
                     }
                     else
-                        DSP.infDPS.toma.NIF = declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                        dps.infDPS.toma.NIF = declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
                 }
 
                 if (declaracaoOrig.Tomador.IdentificacaoTomador != null)
-                    DSP.infDPS.toma.IM = declaracaoOrig.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                    dps.infDPS.toma.IM = declaracaoOrig.Tomador.IdentificacaoTomador.InscricaoMunicipal;
 
-                DSP.infDPS.toma.xNome = declaracaoOrig.Tomador.RazaoSocial;
+                dps.infDPS.toma.xNome = declaracaoOrig.Tomador.RazaoSocial;
 
                 if (declaracaoOrig.Tomador.Endereco != null)
                 {
-                    DSP.infDPS.toma.end          = new nfse_sydavia_rtc.TCEndereco();
-                    DSP.infDPS.toma.end.xLgr     = declaracaoOrig.Tomador.Endereco.Endereco;
-                    DSP.infDPS.toma.end.nro      = declaracaoOrig.Tomador.Endereco.Numero;
-                    DSP.infDPS.toma.end.xCpl     = declaracaoOrig.Tomador.Endereco.Complemento;
-                    DSP.infDPS.toma.end.xBairro  = declaracaoOrig.Tomador.Endereco.Bairro;
+                    dps.infDPS.toma.end          = new nfse_sydavia_rtc.TCEndereco();
+                    dps.infDPS.toma.end.xLgr     = declaracaoOrig.Tomador.Endereco.Endereco;
+                    dps.infDPS.toma.end.nro      = declaracaoOrig.Tomador.Endereco.Numero;
+                    dps.infDPS.toma.end.xCpl     = declaracaoOrig.Tomador.Endereco.Complemento;
+                    dps.infDPS.toma.end.xBairro  = declaracaoOrig.Tomador.Endereco.Bairro;
                     if (!tomaestrangeiro)
                     {
                         if (declaracaoOrig.Tomador.Endereco.CodigoPais > 0 && declaracaoOrig.Tomador.Endereco.CodigoPais != 1058)
                         {
-                            DSP.infDPS.toma.end.endNac        = new nfse_sydavia_rtc.TCEnderNac();
-                            DSP.infDPS.toma.end.endNac.cMun   = "9999999";
-                            DSP.infDPS.toma.end.endNac.CEP    = declaracaoOrig.Tomador.Endereco.Cep.PadLeft(8, '0');
+                            dps.infDPS.toma.end.endNac        = new nfse_sydavia_rtc.TCEnderNac();
+                            dps.infDPS.toma.end.endNac.cMun   = "9999999";
+                            dps.infDPS.toma.end.endNac.CEP    = declaracaoOrig.Tomador.Endereco.Cep.PadLeft(8, '0');
                         }
                         else
                         {
-                            DSP.infDPS.toma.end.endNac        = new nfse_sydavia_rtc.TCEnderNac();
-                            DSP.infDPS.toma.end.endNac.cMun   = declaracaoOrig.Tomador.Endereco.CodigoMunicipio.ToString();
-                            DSP.infDPS.toma.end.endNac.CEP    = declaracaoOrig.Tomador.Endereco.Cep.PadLeft(8, '0');
+                            dps.infDPS.toma.end.endNac        = new nfse_sydavia_rtc.TCEnderNac();
+                            dps.infDPS.toma.end.endNac.cMun   = declaracaoOrig.Tomador.Endereco.CodigoMunicipio.ToString();
+                            dps.infDPS.toma.end.endNac.CEP    = declaracaoOrig.Tomador.Endereco.Cep.PadLeft(8, '0');
                         }
                     }
                     else
                     {
-                        DSP.infDPS.toma.end.endExt              = new nfse_sydavia_rtc.TCEnderExt();
-                        DSP.infDPS.toma.end.endExt.cPais        = "EX";
-                        DSP.infDPS.toma.end.endExt.cEndPost      = declaracaoOrig.Tomador.Endereco.Cep;
-                        DSP.infDPS.toma.end.endExt.xCidade       = "EXTERIOR";
-                        DSP.infDPS.toma.end.endExt.xEstProvReg   = declaracaoOrig.Tomador.Endereco.Uf;
+                        dps.infDPS.toma.end.endExt              = new nfse_sydavia_rtc.TCEnderExt();
+                        dps.infDPS.toma.end.endExt.cPais        = "EX";
+                        dps.infDPS.toma.end.endExt.cEndPost      = declaracaoOrig.Tomador.Endereco.Cep;
+                        dps.infDPS.toma.end.endExt.xCidade       = "EXTERIOR";
+                        dps.infDPS.toma.end.endExt.xEstProvReg   = declaracaoOrig.Tomador.Endereco.Uf;
                     }
                 }
 
                 if (declaracaoOrig.Tomador.Contato != null)
                 {
-                    DSP.infDPS.toma.fone  = declaracaoOrig.Tomador.Contato.Telefone;
-                    DSP.infDPS.toma.email = declaracaoOrig.Tomador.Contato.Email;
+                    dps.infDPS.toma.fone  = declaracaoOrig.Tomador.Contato.Telefone;
+                    dps.infDPS.toma.email = declaracaoOrig.Tomador.Contato.Email;
                 }
             }
 
             // Serviço
-            DSP.infDPS.serv          = new nfse_sydavia_rtc.TCServ();
-            DSP.infDPS.serv.locPrest = new nfse_sydavia_rtc.TCLocPrest();
+            dps.infDPS.serv          = new nfse_sydavia_rtc.TCServ();
+            dps.infDPS.serv.locPrest = new nfse_sydavia_rtc.TCLocPrest();
             // Sempre usa cLocPrestacao
-            DSP.infDPS.serv.locPrest.cLocPrestacao = servicoOrig.CodigoMunicipio.ToString();
+            dps.infDPS.serv.locPrest.cLocPrestacao = servicoOrig.CodigoMunicipio.ToString();
 
-            DSP.infDPS.serv.cServ          = new nfse_sydavia_rtc.TCCServ();
-            DSP.infDPS.serv.cServ.cTribNac = servicoOrig.ItemListaServico;
-            DSP.infDPS.serv.cServ.cTribMun = string.IsNullOrEmpty(servicoOrig.CodigoTributacaoMunicipio) ? null : servicoOrig.CodigoTributacaoMunicipio;
+            dps.infDPS.serv.cServ          = new nfse_sydavia_rtc.TCCServ();
+            dps.infDPS.serv.cServ.cTribNac = servicoOrig.ItemListaServico;
+            dps.infDPS.serv.cServ.cTribMun = string.IsNullOrEmpty(servicoOrig.CodigoTributacaoMunicipio) ? null : servicoOrig.CodigoTributacaoMunicipio;
 
             servicoOrig.Discriminacao = Regex.Replace(servicoOrig.Discriminacao, @"\s+", " ");
             if (servicoOrig.Discriminacao.Length > 1200)
                 servicoOrig.Discriminacao = servicoOrig.Discriminacao.Substring(0, Math.Min(1200, servicoOrig.Discriminacao.Length));
 
-            DSP.infDPS.serv.cServ.xDescServ = servicoOrig.Discriminacao;
+            dps.infDPS.serv.cServ.xDescServ = servicoOrig.Discriminacao;
 
             if (declaracaoOrig.Servico.CodigoNbs != null)
-                DSP.infDPS.serv.cServ.cNBS = declaracaoOrig.Servico.CodigoNbs.Replace(".", "");
+                dps.infDPS.serv.cServ.cNBS = declaracaoOrig.Servico.CodigoNbs.Replace(".", "");
             else
             {
                 string codigoNbs = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "CodigoNBS", rpsOrig.IdentificacaoRps.Numero, rpsOrig.IdentificacaoRps.Serie, rpsOrig.IdentificacaoRps.Tipo);
                 if (!string.IsNullOrEmpty(codigoNbs))
-                    DSP.infDPS.serv.cServ.cNBS = codigoNbs.Replace(".", "");
+                    dps.infDPS.serv.cServ.cNBS = codigoNbs.Replace(".", "");
             }
 
-            DSP.infDPS.serv.obra      = null;
-            DSP.infDPS.serv.atvEvento = null;
+            dps.infDPS.serv.obra      = null;
+            dps.infDPS.serv.atvEvento = null;
 
             if (!string.IsNullOrEmpty(servicoOrig.NumeroProcesso))
             {
-                DSP.infDPS.serv.infoCompl      = new nfse_sydavia_rtc.TCInfoCompl();
-                DSP.infDPS.serv.infoCompl.xInfComp = servicoOrig.NumeroProcesso;
+                dps.infDPS.serv.infoCompl      = new nfse_sydavia_rtc.TCInfoCompl();
+                dps.infDPS.serv.infoCompl.xInfComp = servicoOrig.NumeroProcesso;
             }
 
             // Valores
-            DSP.infDPS.valores           = new nfse_sydavia_rtc.TCInfoValores();
-            DSP.infDPS.valores.vServPrest = new nfse_sydavia_rtc.TCVServPrest();
-            DSP.infDPS.valores.vServPrest.vReceb = null;
-            DSP.infDPS.valores.vServPrest.vServ  = valoresOrig.ValorServicos.ToString().Replace(",", ".");
+            dps.infDPS.valores           = new nfse_sydavia_rtc.TCInfoValores();
+            dps.infDPS.valores.vServPrest = new nfse_sydavia_rtc.TCVServPrest();
+            dps.infDPS.valores.vServPrest.vReceb = null;
+            dps.infDPS.valores.vServPrest.vServ  = valoresOrig.ValorServicos.ToString().Replace(",", ".");
 
             if (valoresOrig.DescontoIncondicionado > 0 || valoresOrig.DescontoCondicionado > 0)
             {
-                DSP.infDPS.valores.vDescCondIncond         = new nfse_sydavia_rtc.TCVDescCondIncond();
-                DSP.infDPS.valores.vDescCondIncond.vDescIncond = valoresOrig.DescontoIncondicionado > 0 ? valoresOrig.DescontoIncondicionado.ToString().Replace(",", ".") : null;
-                DSP.infDPS.valores.vDescCondIncond.vDescCond   = valoresOrig.DescontoCondicionado  > 0 ? valoresOrig.DescontoCondicionado.ToString().Replace(",", ".")  : null;
+                dps.infDPS.valores.vDescCondIncond         = new nfse_sydavia_rtc.TCVDescCondIncond();
+                dps.infDPS.valores.vDescCondIncond.vDescIncond = valoresOrig.DescontoIncondicionado > 0 ? valoresOrig.DescontoIncondicionado.ToString().Replace(",", ".") : null;
+                dps.infDPS.valores.vDescCondIncond.vDescCond   = valoresOrig.DescontoCondicionado  > 0 ? valoresOrig.DescontoCondicionado.ToString().Replace(",", ".")  : null;
             }
 
-            DSP.infDPS.valores.vDedRed = null;
+            dps.infDPS.valores.vDedRed = null;
             if (valoresOrig.ValorDeducoesSpecified && valoresOrig.ValorDeducoes > 0)
             {
-                DSP.infDPS.valores.vDedRed      = new nfse_sydavia_rtc.TCInfoDedRed();
-                DSP.infDPS.valores.vDedRed.vDR  = valoresOrig.ValorDeducoes.ToString().Replace(",", ".");
+                dps.infDPS.valores.vDedRed      = new nfse_sydavia_rtc.TCInfoDedRed();
+                dps.infDPS.valores.vDedRed.vDR  = valoresOrig.ValorDeducoes.ToString().Replace(",", ".");
             }
 
-            DSP.infDPS.valores.trib          = new nfse_sydavia_rtc.TCInfoTributacao();
-            DSP.infDPS.valores.trib.tribMun  = new nfse_sydavia_rtc.TCTribMunicipal();
+            dps.infDPS.valores.trib          = new nfse_sydavia_rtc.TCInfoTributacao();
+            dps.infDPS.valores.trib.tribMun  = new nfse_sydavia_rtc.TCTribMunicipal();
 
             switch (servicoOrig.IssRetido)
             {
-                case 1: DSP.infDPS.valores.trib.tribMun.tpRetISSQN = "2"; break;
-                case 2: DSP.infDPS.valores.trib.tribMun.tpRetISSQN = "1"; break;
-                default: DSP.infDPS.valores.trib.tribMun.tpRetISSQN = "2"; break;
+                case 1: dps.infDPS.valores.trib.tribMun.tpRetISSQN = "2"; break;
+                case 2: dps.infDPS.valores.trib.tribMun.tpRetISSQN = "1"; break;
+                default: dps.infDPS.valores.trib.tribMun.tpRetISSQN = "2"; break;
             }
 
             switch (servicoOrig.ExigibilidadeISS)
             {
-                case 1: DSP.infDPS.valores.trib.tribMun.tribISSQN = "1"; break;
-                case 2: DSP.infDPS.valores.trib.tribMun.tribISSQN = "4"; break;
-                case 3: DSP.infDPS.valores.trib.tribMun.tribISSQN = "2"; break;
-                case 4: DSP.infDPS.valores.trib.tribMun.tribISSQN = "3"; break;
-                default: DSP.infDPS.valores.trib.tribMun.tribISSQN = "1"; break;
+                case 1: dps.infDPS.valores.trib.tribMun.tribISSQN = "1"; break;
+                case 2: dps.infDPS.valores.trib.tribMun.tribISSQN = "4"; break;
+                case 3: dps.infDPS.valores.trib.tribMun.tribISSQN = "2"; break;
+                case 4: dps.infDPS.valores.trib.tribMun.tribISSQN = "3"; break;
+                default: dps.infDPS.valores.trib.tribMun.tribISSQN = "1"; break;
             }
 
             decimal aliquotarps = valoresOrig.Aliquota;
@@ -669,17 +669,17 @@ namespace plugins
                 }
             }
 
-            DSP.infDPS.valores.trib.tribMun.pAliq = null;
+            dps.infDPS.valores.trib.tribMun.pAliq = null;
             if (opSimpNac == 3)
             {
-                if (DSP.infDPS.valores.trib.tribMun.tpRetISSQN.Equals("1") || DSP.infDPS.valores.trib.tribMun.tpRetISSQN.Equals("3"))
-                    DSP.infDPS.valores.trib.tribMun.pAliq = aliquotarps.ToString("########0.00", System.Globalization.CultureInfo.InvariantCulture);
+                if (dps.infDPS.valores.trib.tribMun.tpRetISSQN.Equals("1") || dps.infDPS.valores.trib.tribMun.tpRetISSQN.Equals("3"))
+                    dps.infDPS.valores.trib.tribMun.pAliq = aliquotarps.ToString("########0.00", System.Globalization.CultureInfo.InvariantCulture);
             }
 
             // TribFed — retenções federais
-            DSP.infDPS.valores.trib.tribFed = new nfse_sydavia_rtc.TCTribFederal();
-            DSP.infDPS.valores.trib.tribFed = MontaTribFed(declaracaoOrig, envio);
-            DSP.infDPS.valores.trib.totTrib = new nfse_sydavia_rtc.TCTribTotal();
+            dps.infDPS.valores.trib.tribFed = new nfse_sydavia_rtc.TCTribFederal();
+            dps.infDPS.valores.trib.tribFed = MontaTribFed(declaracaoOrig, envio);
+            dps.infDPS.valores.trib.totTrib = new nfse_sydavia_rtc.TCTribTotal();
 
             string ValorAprTributos      = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "ValorAprTributos",      rpsOrig.IdentificacaoRps.Numero, rpsOrig.IdentificacaoRps.Serie, rpsOrig.IdentificacaoRps.Tipo);
             string ValorAprTributosEstad = Funcoes.FunGenericas.BuscaCampoComplementoRps(envio, "ValorAprTributosEstad", rpsOrig.IdentificacaoRps.Numero, rpsOrig.IdentificacaoRps.Serie, rpsOrig.IdentificacaoRps.Tipo);
@@ -689,12 +689,12 @@ namespace plugins
             if (string.IsNullOrEmpty(ValorAprTributosEstad)) ValorAprTributosEstad = "0.00";
             if (string.IsNullOrEmpty(ValorAprTributosMunic)) ValorAprTributosMunic = "0.00";
 
-            DSP.infDPS.valores.trib.totTrib.vTotTrib              = new nfse_sydavia_rtc.TCTribTotalMonet();
-            DSP.infDPS.valores.trib.totTrib.vTotTrib.vTotTribFed  = ValorAprTributos;
-            DSP.infDPS.valores.trib.totTrib.vTotTrib.vTotTribEst  = ValorAprTributosEstad;
-            DSP.infDPS.valores.trib.totTrib.vTotTrib.vTotTribMun  = ValorAprTributosMunic;
+            dps.infDPS.valores.trib.totTrib.vTotTrib              = new nfse_sydavia_rtc.TCTribTotalMonet();
+            dps.infDPS.valores.trib.totTrib.vTotTrib.vTotTribFed  = ValorAprTributos;
+            dps.infDPS.valores.trib.totTrib.vTotTrib.vTotTribEst  = ValorAprTributosEstad;
+            dps.infDPS.valores.trib.totTrib.vTotTrib.vTotTribMun  = ValorAprTributosMunic;
 
-            return DSP;
+            return dps;
         }
 
         public string ConverteConsultarLoteRpsEnvio(nfsetipos.BeltaroConsultarLoteRpsEnvio orig)
