@@ -923,7 +923,7 @@ namespace plugins
             return nodes != null && nodes.Count > 0 ? nodes[0].InnerText : "";
         }
 
-        public static string RetornaTpRetPisConfins(string tpRetPisCofins)
+        public static string RetornaTpRetPisCofins(string tpRetPisCofins)
         {
             if (string.IsNullOrEmpty(tpRetPisCofins))
                 return "2";
@@ -997,7 +997,7 @@ namespace plugins
 
             tribFed.piscofins                      = new nfse_sydavia_rtc.TCTribOutrosPisCofins();
             tribFed.piscofins.CST                  = string.IsNullOrEmpty(cst) ? "01" : cst;
-            tribFed.piscofins.tpRetPisCofins       = RetornaTpRetPisConfins(servicoOrig.tpRetPisCofins.Trim());
+            tribFed.piscofins.tpRetPisCofins       = RetornaTpRetPisCofins(servicoOrig.tpRetPisCofins.Trim());
             tribFed.piscofins.vBCPisCofins         = bcpis.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             tribFed.piscofins.pAliqPis             = aliqP.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             tribFed.piscofins.vPis                 = pis.ToString("F2",   System.Globalization.CultureInfo.InvariantCulture);
