@@ -68,14 +68,14 @@ namespace plugins
 
                 // Serialização removendo atributos XSI/XSD
                 Stream stream = new MemoryStream(512000);
-                XmlSerializer serie = new XmlSerializer(typeof(nfse_sydavia_rtc.TCDPS));
-                serie.Serialize(stream, TCDPSEnvio);
+                XmlSerializer serializador = new XmlSerializer(typeof(nfse_sydavia_rtc.TCDPS));
+                serializador.Serialize(stream, TCDPSEnvio);
                 stream.Seek(0, SeekOrigin.Begin);
                 byte[] data = new byte[stream.Length];
                 stream.Read(data, 0, (Int32)stream.Length);
-                string ConsultaLoteRPS = System.Text.Encoding.UTF8.GetString(data);
+                string xmlDps = System.Text.Encoding.UTF8.GetString(data);
 
-                ConsultaLoteRPS = ConsultaLoteRPS
+                xmlDps = xmlDps
                     .Replace("TCDPS xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "DPS")
                     .Replace("TCDPS xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "DPS")
                     .Replace("TCDPS", "DPS")
@@ -86,21 +86,21 @@ namespace plugins
                     .Replace("<?xml version=\"1.0\"?>", "");
 
                 if (!string.IsNullOrEmpty(versao))
-                    ConsultaLoteRPS = ConsultaLoteRPS.Replace("nfse:DPS versao=\"1.00\"", "nfse:DPS versao=\"" + versao + "\"");
+                    xmlDps = xmlDps.Replace("nfse:DPS versao=\"1.00\"", "nfse:DPS versao=\"" + versao + "\"");
 
-                Log.WriteLine("ENVIO convertido\r\n" + ConsultaLoteRPS);
+                Log.WriteLine("ENVIO convertido\r\n" + xmlDps);
 
-                if (ConsultaLoteRPS.Contains("<vRetCSLL>0.00</vRetCSLL>"))
+                if (xmlDps.Contains("<vRetCSLL>0.00</vRetCSLL>"))
                 {
-                    ConsultaLoteRPS = ConsultaLoteRPS.Replace("<vRetCSLL>0.00</vRetCSLL>", "");
-                    Log.WriteLine("Envio alterado (removido vRetCSLL = 0.00)" + ConsultaLoteRPS);
+                    xmlDps = xmlDps.Replace("<vRetCSLL>0.00</vRetCSLL>", "");
+                    Log.WriteLine("Envio alterado (removido vRetCSLL = 0.00)" + xmlDps);
                 }
 
                 string soap;
                 if (versao.Equals("1.01"))
-                    soap = MontaSoapEnvioDPSV101(ConsultaLoteRPS);
+                    soap = MontaSoapEnvioDPSV101(xmlDps);
                 else
-                    soap = MontaSoapEnvioDPS(ConsultaLoteRPS);
+                    soap = MontaSoapEnvioDPS(xmlDps);
 
                 XmlDocument xdoc = new XmlDocument();
                 xdoc.LoadXml(soap);
@@ -115,9 +115,9 @@ namespace plugins
                 Log.WriteLine("ENVIO_SOAP assinado\r\n" + soap);
 
                 if (versao.Equals("1.01"))
-                    resposta = TransmiteHttps(ConsultaLoteRPS, url, certificado, cnpjprestador, "recepcionarDPS", "RecepcionarDpsResposta", soap);
+                    resposta = TransmiteHttps(xmlDps, url, certificado, cnpjprestador, "recepcionarDPS", "RecepcionarDpsResposta", soap);
                 else
-                    resposta = TransmiteHttps(ConsultaLoteRPS, url, certificado, cnpjprestador, "nfse:RecepcionarDpsEnvio", "RecepcionarDpsResposta", soap);
+                    resposta = TransmiteHttps(xmlDps, url, certificado, cnpjprestador, "nfse:RecepcionarDpsEnvio", "RecepcionarDpsResposta", soap);
 
                 if (resposta.Contains("nNFSe"))
                 {
@@ -129,10 +129,10 @@ namespace plugins
                     var tipoRps = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps;
                     if (!Directory.Exists(pasta)) Directory.CreateDirectory(pasta);
 
-                    string nomearquivorrps = tipoRps.Numero + "." + tipoRps.Serie + "." + tipoRps.Tipo + ".xml";
-                    string nomearquivorps  = listaNfse[0].InnerText + ".xml";
-                    using (StreamWriter f = new StreamWriter(pasta + nomearquivorrps)) { f.WriteLine(resposta); }
+                    string nomearquivorps  = tipoRps.Numero + "." + tipoRps.Serie + "." + tipoRps.Tipo + ".xml";
+                    string nomearquivonfse = listaNfse[0].InnerText + ".xml";
                     using (StreamWriter f = new StreamWriter(pasta + nomearquivorps))  { f.WriteLine(resposta); }
+                    using (StreamWriter f = new StreamWriter(pasta + nomearquivonfse)) { f.WriteLine(resposta); }
                 }
 
                 if (resposta.Contains("<ListaMensagens>") || resposta.Contains("ListaMensagens>"))
@@ -753,16 +753,16 @@ namespace plugins
             dataStream.Close();
 
             HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
-            string reader = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
+            string retorno = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
 
             // Normaliza tags de mensagem retornadas em minúsculo
-            reader = reader
+            retorno = retorno
                 .Replace("<mensagem>", "<Mensagem>").Replace("</mensagem>", "</Mensagem>")
                 .Replace("<codigo>",   "<Codigo>").Replace("</codigo>",   "</Codigo>")
                 .Replace("<correcao>", "<Correcao>").Replace("</correcao>", "</Correcao>");
 
-            Log.WriteLine("Resposta Prefeitura:\n" + reader);
-            return reader;
+            Log.WriteLine("Resposta Prefeitura:\n" + retorno);
+            return retorno;
         }
 
         // =====================================================================
@@ -818,11 +818,11 @@ namespace plugins
             XmlNodeList msgerros  = xdoc.GetElementsByTagName("Mensagem", "*");
             XmlNodeList situacoes = xdoc.GetElementsByTagName("Situacao", "*");
 
-            foreach (XmlNode ITEMmsgerro in msgerros)
+            foreach (XmlNode msgerro in msgerros)
             {
-                string codigo = ITEMmsgerro.ChildNodes.Item(0) != null ? ITEMmsgerro.ChildNodes.Item(0).InnerText : "E99";
-                string msgE   = ITEMmsgerro.ChildNodes.Item(1) != null ? ITEMmsgerro.ChildNodes.Item(1).InnerText : "Mensagem não retornada";
-                string msgC   = ITEMmsgerro.ChildNodes.Item(2) != null && ITEMmsgerro.ChildNodes.Item(2).InnerText != "" ? ITEMmsgerro.ChildNodes.Item(2).InnerText : "Verificar log do integrador.";
+                string codigo = msgerro.ChildNodes.Item(0) != null ? msgerro.ChildNodes.Item(0).InnerText : "E99";
+                string msgE   = msgerro.ChildNodes.Item(1) != null ? msgerro.ChildNodes.Item(1).InnerText : "Mensagem não retornada";
+                string msgC   = msgerro.ChildNodes.Item(2) != null && msgerro.ChildNodes.Item(2).InnerText != "" ? msgerro.ChildNodes.Item(2).InnerText : "Verificar log do integrador.";
                 if (!string.IsNullOrEmpty(codigo) && codigo.Length < 8)
                     mensret += "<MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>" + msgE + "</Mensagem><Correcao>" + msgC + "</Correcao></MensagemRetorno>";
                 codigo = "";
