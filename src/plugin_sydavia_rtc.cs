@@ -219,7 +219,7 @@ namespace plugins
                     XmlNodeList opsimp  = xdoc.GetElementsByTagName("opSimpNac","*");
                     XmlNodeList serie   = xdoc.GetElementsByTagName("serie",   "*");
                     XmlNodeList nrps    = xdoc.GetElementsByTagName("nDPS",    "*");
-                    var respok =
+                    resposta =
                         "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                         "<Situacao>4</Situacao>" +
                         "<ListaNfse><CompNfse><Nfse><InfNfse>" +
@@ -234,7 +234,6 @@ namespace plugins
                         "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico>" +
                         Funcoes.FunGenericas.MontaTagNfseXml(xmlnfse) + Funcoes.FunGenericas.MontaTagChaveNfse(chaveNfse) +
                         "</InfNfse></Nfse></CompNfse></ListaNfse></ConsultarLoteRpsResposta>";
-                    resposta = respok;
                 }
                 catch (Exception ex)
                 {
@@ -677,7 +676,6 @@ namespace plugins
             }
 
             // TribFed — retenções federais
-            dps.infDPS.valores.trib.tribFed = new nfse_sydavia_rtc.TCTribFederal();
             dps.infDPS.valores.trib.tribFed = MontaTribFed(declaracaoOrig, envio);
             dps.infDPS.valores.trib.totTrib = new nfse_sydavia_rtc.TCTribTotal();
 
@@ -825,7 +823,6 @@ namespace plugins
                 string msgC   = msgerro.ChildNodes.Item(2) != null && msgerro.ChildNodes.Item(2).InnerText != "" ? msgerro.ChildNodes.Item(2).InnerText : "Verificar log do integrador.";
                 if (!string.IsNullOrEmpty(codigo) && codigo.Length < 8)
                     mensret += "<MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>" + msgE + "</Mensagem><Correcao>" + msgC + "</Correcao></MensagemRetorno>";
-                codigo = "";
             }
 
             if (situacoes.Count > 0)
