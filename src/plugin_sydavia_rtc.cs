@@ -13,7 +13,7 @@ namespace plugins
     public class plugin_sydavia_rtc : nfsecomum.IPluginSolucao
     {
         private const string VERSAONOVA = "20260730.1";
-        private const string VERSAO = "v20260730.1";
+        private const string VERSAO = "v" + VERSAONOVA;
         private const string NAMESPACE = "http://www.sped.fazenda.gov.br/nfse";
 
         public void Versao(ref string versao) => versao = VERSAONOVA;
@@ -79,10 +79,10 @@ namespace plugins
                     .Replace("TCDPS xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "DPS")
                     .Replace("TCDPS xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "DPS")
                     .Replace("TCDPS", "DPS")
-                    .Replace(" xmlns=\"http://www.sped.fazenda.gov.br/nfse\"", "")
+                    .Replace(" xmlns=\"" + NAMESPACE + "\"", "")
                     .Replace("DPS versao=\"1.00\"", "nfse:DPS versao=\"1.00\"")
                     .Replace("</DPS>", "</nfse:DPS>")
-                    .Replace("\"" + Id + "\"", "\"" + Id + "\" xmlns=\"http://www.sped.fazenda.gov.br/nfse\"")
+                    .Replace("\"" + Id + "\"", "\"" + Id + "\" xmlns=\"" + NAMESPACE + "\"")
                     .Replace("<?xml version=\"1.0\"?>", "");
 
                 if (!string.IsNullOrEmpty(versao))
@@ -257,7 +257,7 @@ namespace plugins
                         .Replace("<ListaMensagens/>",  "")
                         .Replace("ns3:","")
                         .Replace(":ns3","")
-                        .Replace(" xmlns=\"http://www.sped.fazenda.gov.br/nfse\"", "");
+                        .Replace(" xmlns=\"" + NAMESPACE + "\"", "");
 
                     XmlDocument xdoc = new XmlDocument();
                     xdoc.LoadXml(resposta);
@@ -1034,7 +1034,7 @@ namespace plugins
         {
             return "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" " +
                    "xmlns:nfse=\"http://www.sydavia.com.br/nfse-nacional\" " +
-                   "xmlns:nfse1=\"http://www.sped.fazenda.gov.br/nfse\" " +
+                   "xmlns:nfse1=\"" + NAMESPACE + "\" " +
                    "xmlns:xd=\"http://www.w3.org/2000/09/xmldsig#\"> " +
                    "<soapenv:Header/>   <soapenv:Body>    <nfse:RecepcionarDpsEnvio>" +
                    xmlEnvio +
@@ -1044,8 +1044,8 @@ namespace plugins
         public static string MontaSoapEnvioDPSV101(string xmlEnvio)
         {
             return "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" " +
-                   "xmlns:nfse=\"http://www.sped.fazenda.gov.br/nfse\" " +  // v1.01 usa namespace oficial
-                   "xmlns:nfse1=\"http://www.sped.fazenda.gov.br/nfse\" " +
+                   "xmlns:nfse=\"" + NAMESPACE + "\" " +  // v1.01 usa namespace oficial
+                   "xmlns:nfse1=\"" + NAMESPACE + "\" " +
                    "xmlns:xd=\"http://www.w3.org/2000/09/xmldsig#\"> " +
                    "<soapenv:Header/>   <soapenv:Body>    <nfse:RecepcionarDpsEnvio>" +
                    xmlEnvio +
